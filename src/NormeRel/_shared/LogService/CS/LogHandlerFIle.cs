@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Collections.Generic;
 using Utility;
+using DORVODOR.CoreLib;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Threading;

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Runtime.InteropServices;
 using Utility;
+using DORVODOR.CoreLib;
 
 namespace DORVODOR.LogService
 {
