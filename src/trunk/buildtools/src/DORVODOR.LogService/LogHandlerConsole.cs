@@ -140,11 +140,11 @@ namespace DORVODOR.LogService
         {
             string useLogEntry = _logFormat;
 
-            useLogEntry = useLogEntry.Replace("logentry", logEntry);
             useLogEntry = useLogEntry.Replace("category", category);
             useLogEntry = useLogEntry.Replace("loglevel", logLevel.ToString());
             useLogEntry = useLogEntry.Replace("logtype", logType.ToString());
             useLogEntry = useLogEntry.Replace("datetime", String.Format("{0} {1}", dateTimeStamp.Date.ToShortDateString(), timeFormat));
+            useLogEntry = useLogEntry.Replace("logentry", logEntry);
 
             return useLogEntry;
         }
