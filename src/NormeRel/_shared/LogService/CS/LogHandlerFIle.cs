@@ -141,7 +141,15 @@ namespace DORVODOR.LogService
             }
             public static string Replace(string input)
             {
-                return input;
+                string[] tokens = input.Split('_');
+                for (int i = 0; i < tokens.Length; i++)
+                {
+                    foreach (ITokenReplacer replacer in replacers)
+                    {
+                        tokens[i] = replacer.Replace(tokens[i]);
+                    }
+                }
+                return string.Join("_", tokens);
             }
 
             #region ITokenReplacer Interface

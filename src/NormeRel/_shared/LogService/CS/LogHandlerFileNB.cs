@@ -39,7 +39,7 @@ namespace DORVODOR.LogService
 
             fileWriter = new Thread(new ParameterizedThreadStart(FileWriteDoer));
             fileWriter.IsBackground = true;
-            fileWriter.Start(_fileName);
+            fileWriter.Start(((LogHandlerFile)retVal).FileName);
 
             return retVal;
         }
