@@ -9,17 +9,22 @@ namespace DORVODOR.LogService.Tests
     public class EncryptedHandlerTests
     {
         [Fact]
-        public void EncryptedStores_KeepEachEntryEncryptedUnderTheNextId()
+        public void EncryptedStores_KeepEachEntryEncryptedAfterTheHighestStoredId()
         {
             Fixture fixture = new Fixture("TPV", "Internal");
-            fixture.Start("Cat").Log("secret entry", LogLevel.Info, LogType.User);
-            fixture.Service.GetLogger("Cat").Log("secret entry", LogLevel.Info, LogType.User);
+            string[] names = new string[] { "tpvcore.dump", "intelevtoolscore.dump" };
+            foreach (string name in names)
+            {
+                new Storage(fixture.PathOf(name)).SaveResource("7", new MemoryStream(new byte[] { 7 }));
+            }
 
-            foreach (string name in new string[] { "tpvcore.dump", "intelevtoolscore.dump" })
+            fixture.Start("Cat").Log("secret entry", LogLevel.Info, LogType.User);
+
+            foreach (string name in names)
             {
                 Storage storage = new Storage(fixture.PathOf(name));
-                Assert.Equal(new string[] { "0", "1" }, storage.StoredResources());
-                byte[] stored = ((MemoryStream)storage.GetResourse("1")).ToArray();
+                Assert.Equal(new string[] { "7", "8" }, storage.StoredResources());
+                byte[] stored = ((MemoryStream)storage.GetResourse("8")).ToArray();
                 Assert.DoesNotContain("secret entry", Encoding.UTF8.GetString(stored));
             }
         }
