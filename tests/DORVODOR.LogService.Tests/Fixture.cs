@@ -20,6 +20,7 @@ namespace DORVODOR.LogService.Tests
     internal class Fixture
     {
         private readonly XDocument _config;
+        private readonly XElement _log;
 
         public Fixture(params string[] enabledHandlers)
         {
@@ -31,7 +32,8 @@ namespace DORVODOR.LogService.Tests
             Environment.SetEnvironmentVariable("DORVODOR_CONFIG", Path.Combine(Directory, "DORVODOR.config.xml"));
 
             _config = XDocument.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DORVODOR.config.xml"));
-            foreach (XElement handler in _config.Root.Element("DefaultDORVODORProfile").Element("log").Element("Handlers").Elements())
+            _log = _config.Root.Element("DefaultDORVODORProfile").Element("log");
+            foreach (XElement handler in _log.Element("Handlers").Elements())
             {
                 handler.SetElementValue("Enabled", enabledHandlers.Contains(handler.Name.LocalName));
             }
@@ -51,7 +53,7 @@ namespace DORVODOR.LogService.Tests
         // path below DefaultDORVODORProfile/log, e.g. "Handlers/Console/Filter/Enabled"
         public Fixture Set(string path, string value)
         {
-            XElement element = _config.Root.Element("DefaultDORVODORProfile").Element("log");
+            XElement element = _log;
             foreach (string name in path.Split('/'))
             {
                 element = element.Element(name);
