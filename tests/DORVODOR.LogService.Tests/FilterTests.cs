@@ -32,10 +32,11 @@ namespace DORVODOR.LogService.Tests
         }
 
         [Fact]
-        public void Filter_AllPassesTheTypesItListsAndEntriesMustMatch()
+        public void Filter_AllPassesTheLevelsAndTypesItListsAndEntriesMustMatch()
         {
             Fixture fixture = new Fixture("Console")
                 .Set("Handlers/Console/Filter/Enabled", "true")
+                .Set("Handlers/Console/Filter/FilterLogLevel", "true")
                 .Set("Handlers/Console/Filter/FilterLogType", "true")
                 .Set("Handlers/Console/Filter/FilterLogEntry", "true")
                 .Set("Handlers/Console/Filter/LogEntryFilter", "keep");
@@ -46,9 +47,11 @@ namespace DORVODOR.LogService.Tests
                 logger.Log("keep system", LogLevel.Info, LogType.System);
                 logger.Log("keep error", LogLevel.Info, LogType.Error);
                 logger.Log("drop user", LogLevel.Info, LogType.User);
+                logger.QuickLog("keep quick");
             });
 
             Assert.Contains(Fixture.Pid + "keep system\t", output);
+            Assert.Contains(Fixture.Pid + "keep quick\tCat\tNone\t", output);
             Assert.DoesNotContain("keep error", output);
             Assert.DoesNotContain("drop user", output);
         }

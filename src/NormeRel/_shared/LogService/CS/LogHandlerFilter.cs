@@ -243,6 +243,7 @@ namespace DORVODOR.LogService
             if (logLevels == "All")
             {
                 _logLevels.Clear();
+                _logLevels.Add(LogLevel.None.ToString());
                 _logLevels.Add(LogLevel.Info.ToString());
                 _logLevels.Add(LogLevel.Debug.ToString());
                 _logLevels.Add(LogLevel.Error.ToString());
