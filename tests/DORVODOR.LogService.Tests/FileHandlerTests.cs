@@ -1,6 +1,8 @@
 using System;
 using System.IO;
+using System.Text.RegularExpressions;
 using System.Threading;
+using System.Threading.Tasks;
 using Utility;
 using Xunit;
 
@@ -29,6 +31,9 @@ namespace DORVODOR.LogService.Tests
             Assert.StartsWith(Fixture.Pid + "one\tCat\tInfo\tUser\t" + today + "\t", lines[0]);
             Assert.StartsWith("two\tCat\tInfo\tUser\t", lines[1]);
             Assert.Equal(1, created);
+
+            ILogger lost = new Fixture("File").Set("Parameters/FileLogging/StorageDirectory", fixture.PathOf("missing")).Start("Cat");
+            Assert.True(Task.Run(() => lost.Log("lost", LogLevel.Info, LogType.User)).Wait(10000));
         }
 
         [Fact]
@@ -51,11 +56,18 @@ namespace DORVODOR.LogService.Tests
         [Fact]
         public void FileHandlerNB_WritesQueuedEntriesAfterTheHandlersAreLoadedAgain()
         {
+            Fixture missing = new Fixture("FileNB");
+            ILogger logger = missing.Set("Parameters/FileLogging/StorageDirectory", missing.PathOf("missing")).Start("Cat");
+            string failures = Fixture.Capture(() =>
+            {
+                logger.Log("a\tb\nc", LogLevel.Info, LogType.User);
+                Thread.Sleep(1000);
+            });
+            Assert.InRange(Regex.Matches(failures, "FileLoggerNB failed").Count, 1, 10);
+
             Fixture fixture = new Fixture("FileNB").Set("Parameters/FileLogging/NameTemplate", "nb.txt");
             fixture.Start("Cat");
-            ILogger logger = fixture.Service.GetLogger("Cat");
-
-            logger.Log("a\tb\nc", LogLevel.Info, LogType.User);
+            fixture.Service.GetLogger("Cat");
 
             string expected = Fixture.Pid + "a\\tb\\nc\tCat\tInfo\tUser\t";
             for (int i = 0; i < 100 && !Fixture.Read(fixture.PathOf("nb.txt")).Contains(expected); i++)

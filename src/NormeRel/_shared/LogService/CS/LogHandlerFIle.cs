@@ -60,7 +60,7 @@ namespace DORVODOR.LogService
                 }
 
                 FileStream fileStream = null;
-                while (true)
+                for (int attempt = 0; attempt < 10; attempt++)
                 {
                     try
                     {

@@ -89,11 +89,17 @@ namespace DORVODOR.LogService
 
                     FileStream file = File.Open(fileName, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite);
                     file.Seek(0, SeekOrigin.End);
+                    List<LogDescriptor> batch;
+                    lock (queue)
+                    {
+                        batch = queue.GetRange(0, Math.Min(queue.Count, writeAmount));
+                    }
+
                     using (StreamWriter writer = new StreamWriter(file))
                     {
-                        for (; i < queue.Count && i < writeAmount; i++)
+                        for (; i < batch.Count; i++)
                         {
-                            LogDescriptor logEntry = queue[i];
+                            LogDescriptor logEntry = batch[i];
 
                             writer.WriteLine(
                             string.Format("{0}\t{1}\t{2}\t{3}\t{4}\t{5}",
@@ -115,6 +121,7 @@ namespace DORVODOR.LogService
                 {
                     EventLogger logger = new EventLogger();
                     logger.LogEvent("FileLoggerNB failed to save log entry. Reason:\n" + e.Message, "LoggingError", LogType.System);
+                    Thread.Sleep(waitAmountWhenEmpty);
                 }
             }
         }
