@@ -301,8 +301,8 @@ namespace DORVODOR.LogService
             {
                 _soleHandler = this;
 
-                ServiceFactory stemp = new ServiceFactoryClass();
-                IConfigurationService configService = stemp.GetService("config") as IConfigurationService;
+                ServiceFactory factory = new ServiceFactoryClass();
+                IConfigurationService configService = factory.GetService("config") as IConfigurationService;
 
                 String selectColumns = configService.GetConfig("DefaultDORVODORProfile/log/Parameters/ConsoleLogging/ColumnSelection").GetValue("SelectColumns");
                 try
@@ -316,7 +316,7 @@ namespace DORVODOR.LogService
                 
 
                 //Register event handlers
-                IEventService evt = stemp.GetService("event") as IEventService;
+                IEventService evt = factory.GetService("event") as IEventService;
                 evt.RegisterHandler(ChangeSessionLogConsoleColumns, new ChangeColumnFormattingHandler(this));
                 evt.RegisterHandler(DisableSessionConsoleLogging, new DisableSessionConsoleLoggingEventHandler(this));
                 evt.RegisterHandler(ChangeConsoleOutputColors, new ChangeConsoleOutputColorsHandler(this));

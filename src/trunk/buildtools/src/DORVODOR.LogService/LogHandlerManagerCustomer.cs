@@ -62,9 +62,9 @@ namespace DORVODOR.LogService
 
 
 
-        protected override void AddImpl(ILogHandler publi)
+        protected override void AddImpl(ILogHandler handler)
         {
-            _hints2Loggers[PUBLIC_HINT].Add(publi);
+            _hints2Loggers[PUBLIC_HINT].Add(handler);
         }
 
 
