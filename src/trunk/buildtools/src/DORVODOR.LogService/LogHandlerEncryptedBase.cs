@@ -192,7 +192,7 @@ namespace DORVODOR.LogService
             {
                 if (_storage.StoredResources().Length > 500000/*the message limit*/)
                 {
-                    System.Array[] data_to_retain = new System.Array[1000];
+                    byte[][] data_to_retain = new byte[1000][];
                     int retain_index = 999;
 
                     // just keep the last 1k entries
@@ -214,7 +214,7 @@ namespace DORVODOR.LogService
                     {
                         for (lastResourceId = 0; lastResourceId < 1000; lastResourceId++)
                         {
-                            MemoryStream s = new MemoryStream((byte[])data_to_retain[lastResourceId]);
+                            MemoryStream s = new MemoryStream(data_to_retain[lastResourceId]);
                             _storage.SaveResource(lastResourceId.ToString(), s);
                             s.Dispose();
                         }
