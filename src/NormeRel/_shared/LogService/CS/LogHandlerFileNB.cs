@@ -72,7 +72,7 @@ namespace DORVODOR.LogService
         {
             string fileName = fileNameObj as string;
             int writeAmount = 1000;
-            int waitAmountWhenEmpty = 1000 / 10 * 3;
+            int waitAmountWhenEmpty = 300;
 
             while (true)
             {
